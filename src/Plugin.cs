@@ -238,6 +238,8 @@ namespace HitToTPoseMod
     public class Plugin : BasePlugin
     {
         public static ManualLogSource Logger;
+        // FindObjectOfType skips HideAndDontSave objects, so the controller is kept here.
+        public static ThirdPersonFreezeController Controller;
 
         public static ConfigEntry<HitPoseType> ConfigPoseType;
         public static ConfigEntry<float> ConfigFreezeDuration;
@@ -347,7 +349,7 @@ namespace HitToTPoseMod
             // session.
             UnityEngine.Object.DontDestroyOnLoad(go);
             go.hideFlags = HideFlags.HideAndDontSave;
-            go.AddComponent<ThirdPersonFreezeController>();
+            Controller = go.AddComponent<ThirdPersonFreezeController>();
 
             var harmony = new Harmony("com.gtfo.hittotpose");
             harmony.PatchAll();
