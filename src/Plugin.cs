@@ -39,6 +39,8 @@ namespace HitToTPoseMod
         public bool IsFreezing;
         public List<Behaviour> DisabledBehaviours = new List<Behaviour>();
         public bool IsHit;
+        // Hits are ignored until this time, which the end of a freeze sets.
+        public float CooldownEndTime;
 
         public void SetHitState(bool hit)
         {
@@ -220,6 +222,7 @@ namespace HitToTPoseMod
                 IsHit = false;
                 IsFreezing = false;
                 IsTakingControl = false;
+                CooldownEndTime = Time.time + (Plugin.ConfigCooldownDuration != null ? Plugin.ConfigCooldownDuration.Value : 5.0f);
 
                 foreach (var comp in DisabledBehaviours)
                 {
