@@ -63,4 +63,36 @@ namespace HitToTPoseMod
             controller.SetHitState(true);
         }
     }
+
+    // --- 原版客机同步：立正定身时发送敲终端直立姿态并隐藏武器 ---
+    [HarmonyPatch(typeof(PlayerSync), nameof(PlayerSync.SendLocomotion))]
+    public static class StandSyncPatch
+    {
+        // Whether the other players are being shown the Stand freeze.
+        public static bool IsShowingStand;
+
+        /// <summary>
+        /// On frames where the controller holds the Stand pose, the other players receive the
+        /// terminal stance, and once an empty hand. Afterwards the real state goes out again,
+        /// and once the slot really wielded.
+        /// </summary>
+        public static void Prefix(PlayerSync __instance, ref PlayerLocomotion.PLOC_State state)
+        {
+            PlayerAgent agent = DamagePatches.HitPlayer;
+            if (agent == null || agent.Sync != __instance) return;
+
+            var controller = Plugin.Controller;
+            bool showStand = controller != null && controller.IsTakingControl
+                && Plugin.ConfigPoseType.Value == HitPoseType.Stand && Plugin.ConfigSyncStandToVanillaClients.Value;
+            if (showStand)
+            {
+                state = PlayerLocomotion.PLOC_State.OnTerminal;
+            }
+            if (showStand != IsShowingStand)
+            {
+                IsShowingStand = showStand;
+                __instance.WantsToWieldSlot(showStand ? InventorySlot.None : agent.Inventory.WieldedSlot);
+            }
+        }
+    }
 }
