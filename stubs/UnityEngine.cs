@@ -9,7 +9,7 @@ using N = System.Numerics;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
     public enum KeyCode { F4 }
     public enum HumanBodyBones { LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand }
 
