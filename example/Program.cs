@@ -35,7 +35,7 @@ public static class Host
         Damage = player.AddComponent<Dam_PlayerDamageLocal>();
         Damage.Owner = Agent;
 
-        // The third-person body, hidden as in first person, with both arms hanging down.
+        // The third-person body, hidden as in first person, its animator holding both arms hanging down.
         var body = new GameObject("ThirdPersonBody");
         body.transform.SetParent(player.transform);
         Agent.AnimatorBody = body.AddComponent<Animator>();
@@ -62,7 +62,11 @@ public static class Host
         var fore = Bone("ForeArm_" + side, upper, 0f, -0.3f);
         var hand = Bone("Hand_" + side, fore, 0f, -0.25f);
         var arm = new[] { shoulder, upper, fore, hand };
-        for (int i = 0; i < 3; i++) Agent.AnimatorBody.HumanBones[humanBones[i]] = arm[i + 1];
+        for (int i = 0; i < 3; i++)
+        {
+            Agent.AnimatorBody.HumanBones[humanBones[i]] = arm[i + 1];
+            Agent.AnimatorBody.Clip[arm[i + 1]] = Quaternion.identity;
+        }
         return arm;
     }
 

@@ -77,7 +77,8 @@ namespace HitToTPoseMod
             ModelRoot = null;
         }
 
-        public void Update()
+        // LateUpdate runs after the animation pass, so the pose set here is not overwritten.
+        public void LateUpdate()
         {
             // F4 changes the config entry itself. The next frame's pose follows it immediately,
             // even during a freeze.
@@ -421,8 +422,9 @@ namespace HitToTPoseMod
                     // 过滤模型网格、VFX特效、IK骨架，精细匹配左右手骨骼
                     if (name.Contains("mesh") || name.Contains("vfx") || name.Contains("ik")) continue;
 
-                    // A name that carries both a left and a right marker is treated as left.
-                    bool isLeft = name.Contains("left") || name.Contains("l_") || name.Contains("_l") || name.Contains(".l");
+                    // The words left and right outweigh the short markers. A name that carries both
+                    // is treated as left.
+                    bool isLeft = name.Contains("left") || (!name.Contains("right") && (name.Contains("l_") || name.Contains("_l") || name.Contains(".l")));
                     bool isRight = name.Contains("right") || name.Contains("r_") || name.Contains("_r") || name.Contains(".r");
 
                     if (isLeft)

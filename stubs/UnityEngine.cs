@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: game objects with components and a transform hierarchy, the
-// vector maths (handed on to System.Numerics), input, time and the frame step that calls Update.
+// vector maths (handed on to System.Numerics), input, time and the frame step
+// that calls Update, plays the animators and calls LateUpdate.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -128,6 +129,8 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         public readonly Dictionary<HumanBodyBones, Transform> HumanBones = new Dictionary<HumanBodyBones, Transform>();
+        // The local rotations that its one clip holds the bones in, written in each frame's animation pass.
+        public readonly Dictionary<Transform, Quaternion> Clip = new Dictionary<Transform, Quaternion>();
         public bool isHuman => HumanBones.Count > 0;
         public Transform GetBoneTransform(HumanBodyBones bone) => HumanBones.TryGetValue(bone, out var t) ? t : null;
     }
@@ -207,7 +210,7 @@ namespace UnityEngine
         public static void Press(KeyCode key) => Pressed.Add(key);
     }
 
-    /// <summary>The engine's frame step.</summary>
+    /// <summary>The engine's frame step: Update, the animation pass, then LateUpdate.</summary>
     public static class EngineLoop
     {
         /// <summary>An empty world: no objects, time zero, no keys.</summary>
@@ -218,20 +221,22 @@ namespace UnityEngine
             Time.time = 0f;
         }
 
-        /// <summary>Advances time and calls Update on each enabled MonoBehaviour of each active object.</summary>
+        /// <summary>Advances time, then calls Update on each enabled MonoBehaviour of each active object, lets
+        /// each such animator write its clip, and calls LateUpdate.</summary>
         public static void Step(float deltaTime)
         {
             Input.Down.UnionWith(Input.Pressed);
             Input.Pressed.Clear();
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            foreach (var go in GameObject.All.ToList())
+            IEnumerable<Behaviour> Enabled() => GameObject.All.ToList().Where(go => go.activeInHierarchy)
+                .SelectMany(go => go.Components.OfType<Behaviour>().ToList()).Where(b => b.enabled);
+            foreach (var mb in Enabled().OfType<MonoBehaviour>()) mb.GetType().GetMethod("Update")?.Invoke(mb, null);
+            foreach (var anim in Enabled().OfType<Animator>())
             {
-                foreach (var mb in go.Components.OfType<MonoBehaviour>().ToList())
-                {
-                    if (go.activeInHierarchy && mb.enabled) mb.GetType().GetMethod("Update")?.Invoke(mb, null);
-                }
+                foreach (var bone in anim.Clip) bone.Key.localRotation = bone.Value;
             }
+            foreach (var mb in Enabled().OfType<MonoBehaviour>()) mb.GetType().GetMethod("LateUpdate")?.Invoke(mb, null);
             Input.Down.Clear();
         }
     }
