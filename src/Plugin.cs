@@ -32,8 +32,8 @@ namespace HitToTPoseMod
         public Animator PlayerAnimator;
         public GameObject ModelRoot;
 
-        public bool IsModConfirmed;
-        public float ModConfirmTimer;
+        public bool IsHitConfirmed;
+        public float HitConfirmTimer;
         public bool IsTakingControl;
         public bool WasModelActive;
         public bool IsFreezing;
@@ -70,8 +70,8 @@ namespace HitToTPoseMod
             Elapsed = 0f;
             IsHit = false;
             IsFreezing = false;
-            IsModConfirmed = false;
-            ModConfirmTimer = 0f;
+            IsHitConfirmed = false;
+            HitConfirmTimer = 0f;
             IsTakingControl = false;
             PlayerAnimator = null;
             ModelRoot = null;
@@ -127,12 +127,12 @@ namespace HitToTPoseMod
 
             // The hit must stay set for 0.15 s before the freeze begins. Until then the model
             // keeps its earlier visibility and nothing is taken over.
-            if (!IsModConfirmed)
+            if (!IsHitConfirmed)
             {
-                ModConfirmTimer += Time.deltaTime;
-                if (ModConfirmTimer >= 0.15f)
+                HitConfirmTimer += Time.deltaTime;
+                if (HitConfirmTimer >= 0.15f)
                 {
-                    IsModConfirmed = true;
+                    IsHitConfirmed = true;
                 }
                 else
                 {
