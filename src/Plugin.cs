@@ -166,8 +166,7 @@ namespace HitToTPoseMod
                     }
                     if (ModelRoot != null)
                     {
-                        Animator[] allAnims = ModelRoot.GetComponentsInChildren<Animator>(true);
-                        foreach (var anim in allAnims)
+                        foreach (var anim in ModelRoot.GetComponentsInChildren<Animator>(true))
                         {
                             if (anim != null) anim.enabled = true;
                         }
@@ -393,7 +392,7 @@ namespace HitToTPoseMod
             Transform rightLowerArm = null;
             Transform rightHand = null;
 
-            // 1. 优先通过原生 Mecanim HumanBodyBones 精确获取双手骨骼！
+            // 优先通过原生 Mecanim HumanBodyBones 精确获取双手骨骼！
             if (anim != null && anim.isHuman)
             {
                 try
@@ -413,8 +412,7 @@ namespace HitToTPoseMod
             // 若 Mecanim 骨骼映射缺失（如自定义动作或部分怪物），回退至骨骼名称罗列扫描法
             if (leftUpperArm == null || rightUpperArm == null || leftLowerArm == null || rightLowerArm == null)
             {
-                var allTransforms = modelRoot.GetComponentsInChildren<Transform>(true);
-                foreach (var t in allTransforms)
+                foreach (var t in modelRoot.GetComponentsInChildren<Transform>(true))
                 {
                     if (t == null || string.IsNullOrEmpty(t.name)) continue;
                     string name = t.name.ToLowerInvariant();
