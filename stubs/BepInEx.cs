@@ -43,12 +43,6 @@ namespace BepInEx.Unity.IL2CPP
     }
 }
 
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    // Plugin.cs imports this namespace; the loader's helpers in it are not called.
-    internal static class Placeholder { }
-}
-
 namespace BepInEx.Logging
 {
     public class ManualLogSource
